@@ -354,7 +354,7 @@ public sealed class BrisadexLicenseService
         var raw = key.Trim();
         if (!raw.StartsWith("VELRITIX-", StringComparison.OrdinalIgnoreCase)) return status;
 
-        string body = raw[4..];
+        string body = raw["VELRITIX-".Length..];
         // Splits at the first dot only; any further dots stay in the signature part and make
         // decoding fail.
         var parts = body.Split('.', 2);

@@ -107,7 +107,7 @@ namespace Velritix.Core.Storage
                     // No job can still be running right after a load, so any active or waiting
                     // state comes back as Paused and must be resumed explicitly; the database row
                     // keeps its old status until the next Upsert.
-                    if (status is DownloadStatus.Downloading or DownloadStatus.Pending or DownloadStatus.Queued or DownloadStatus.PostProcessing)
+                    if (status is DownloadStatus.Downloading or DownloadStatus.Pending or DownloadStatus.Probing or DownloadStatus.Queued or DownloadStatus.PostProcessing)
                         status = DownloadStatus.Paused;
 
                     string segments = reader.GetString(reader.GetOrdinal("segments_json"));

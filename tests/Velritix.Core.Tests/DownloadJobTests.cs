@@ -1,0 +1,208 @@
+using System.Diagnostics;
+using Velritix.Core.Engine;
+using Velritix.Core.Models;
+using Velritix.Core.Storage;
+using Xunit;
+
+namespace Velritix.Core.Tests;
+
+public class DownloadJobTests
+{
+    [Fact]
+    public void SegmentedDownloadWritesTheSameBytes()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var body = ManagerScope.RandomBytes(1_000_003);
+        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("data.bin", body), segments: 4));
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(Path.Combine(scope.DownloadDir, "data.bin"), item.FinalFilePath);
+        Assert.Equal(body, File.ReadAllBytes(item.FinalFilePath));
+        Assert.Equal(4, item.Segments.Count);
+        Assert.All(item.Segments, s => Assert.Equal(SegmentStatus.Done, s.Status));
+        Assert.False(File.Exists(item.PartFilePath));
+
+        // A second download of the same name does not overwrite the first file.
+        var again = scope.WaitDone(scope.Manager.AddDownload(server.Add("data.bin", body)));
+        Assert.Equal(Path.Combine(scope.DownloadDir, "data (1).bin"), again.FinalFilePath);
+    }
+
+    [Fact]
+    public void ServerWithoutRangesIsReadAsOneStream()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var body = ManagerScope.RandomBytes(300_000);
+        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("plain.bin", body, ranges: false), segments: 8));
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(body, File.ReadAllBytes(item.FinalFilePath));
+        Assert.Empty(item.Segments);
+        Assert.False(item.SupportsRange);
+    }
+
+    [Fact]
+    public void PauseThenResumeContinuesEachSegment()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var body = ManagerScope.RandomBytes(2_000_000);
+        var added = scope.Manager.AddDownload(server.Add("big.bin", body, throttleMs: 25), segments: 4);
+
+        scope.WaitFor(added.Id, x => x.DownloadedBytes > 300_000);
+        scope.Manager.Pause(added.Id);
+        var paused = scope.WaitFor(added.Id, x => x.Status == DownloadStatus.Paused);
+        Thread.Sleep(300);
+        Assert.True(File.Exists(paused.PartFilePath));
+        var segmentStarts = paused.Segments.Select(s => s.StartByte).ToHashSet();
+
+        scope.Manager.StartOrResume(added.Id);
+        var item = scope.WaitDone(added);
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.Equal(body, File.ReadAllBytes(item.FinalFilePath));
+        // The resumed requests start inside segments, where the first run stopped.
+        Assert.Contains(server.RangeStarts, start => !segmentStarts.Contains(start));
+    }
+
+    [Fact]
+    public void StartAllAndPauseAllMoveTheWholeList()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var body = ManagerScope.RandomBytes(1_500_000);
+        var a = scope.Manager.AddDownload(server.Add("a.bin", body, throttleMs: 25), startImmediately: false);
+        var b = scope.Manager.AddDownload(server.Add("b.bin", body, throttleMs: 25), startImmediately: false);
+        Assert.Equal(DownloadStatus.Paused, a.Status);
+
+        scope.Manager.StartAll();
+        scope.WaitFor(a.Id, x => x.DownloadedBytes > 0);
+        scope.WaitFor(b.Id, x => x.DownloadedBytes > 0);
+        scope.Manager.PauseAll();
+        Assert.All(scope.Manager.GetAllItems(), x => Assert.Equal(DownloadStatus.Paused, x.Status));
+
+        Thread.Sleep(300);
+        scope.Manager.StartAll();
+        Assert.Equal(body, File.ReadAllBytes(scope.WaitDone(a).FinalFilePath));
+        Assert.Equal(body, File.ReadAllBytes(scope.WaitDone(b).FinalFilePath));
+    }
+
+    [Fact]
+    public void DeleteRemovesTheEntryAndTheFileOnlyWhenAsked()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var keep = scope.WaitDone(scope.Manager.AddDownload(server.Add("keep.txt", ManagerScope.RandomBytes(1000))));
+        var drop = scope.WaitDone(scope.Manager.AddDownload(server.Add("drop.txt", ManagerScope.RandomBytes(1000))));
+
+        scope.Manager.Delete(keep.Id);
+        scope.Manager.Delete(drop.Id, deleteDiskFile: true);
+
+        Assert.Empty(scope.Manager.GetAllItems());
+        Assert.True(File.Exists(keep.FinalFilePath));
+        Assert.False(File.Exists(drop.FinalFilePath));
+        Assert.Empty(new DownloadRepository(scope.DbPath).LoadAll());
+    }
+
+    [Fact]
+    public void BatchPatternDownloadsEveryExpandedUrl()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        for (int i = 1; i <= 3; i++) server.Add($"part{i:D2}.bin", ManagerScope.RandomBytes(5000 + i));
+
+        var urls = BatchUrlExpander.ExpandInput(server.BaseUrl + "/part[01-03].bin");
+        var items = scope.Manager.AddBatchDownloads(urls, Path.Combine(scope.Dir, "batch"));
+
+        Assert.Equal(3, items.Count);
+        foreach (var item in items.Select(scope.WaitDone))
+        {
+            Assert.Equal(DownloadStatus.Completed, item.Status);
+            Assert.Equal(Path.Combine(scope.Dir, "batch"), item.SaveDirectory);
+            Assert.Equal(5000 + int.Parse(item.FileName[4..6]), new FileInfo(item.FinalFilePath).Length);
+        }
+    }
+
+    [Fact]
+    public async Task ProbeReadsSizeRangeAndNameAndReportsErrors()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope();
+        var probe = await scope.Manager.ProbeHttpAsync(server.Add("get", ManagerScope.RandomBytes(12345), disposition: "attachment; filename=\"rapor 2026.pdf\"") + "?id=7");
+        Assert.True(probe.Ok, probe.Error);
+        Assert.Equal(12345, probe.ContentLength);
+        Assert.True(probe.SupportsRange);
+        Assert.Equal("rapor 2026.pdf", probe.FileName);
+
+        var missing = await scope.Manager.ProbeHttpAsync(server.BaseUrl + "/yok.bin");
+        Assert.False(missing.Ok);
+        Assert.Contains("404", missing.Error);
+    }
+
+    [Fact]
+    public void GlobalSpeedLimitSlowsTheDownload()
+    {
+        using var server = new TestServer();
+        using var scope = new ManagerScope(s => s.GlobalSpeedLimitKBps = 64);
+        var body = ManagerScope.RandomBytes(192 * 1024);
+        var sw = Stopwatch.StartNew();
+        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("slow.bin", body), segments: 4));
+
+        Assert.Equal(DownloadStatus.Completed, item.Status);
+        Assert.True(sw.Elapsed.TotalSeconds >= 2, $"took {sw.Elapsed.TotalSeconds:0.00} s");
+    }
+
+    [Fact]
+    public void SettingsAreKeptByUpdateSettings()
+    {
+        using var scope = new ManagerScope(s =>
+        {
+            s.MaxConcurrentDownloads = 7;
+            s.PostQueueAction = PostQueueAction.None;
+            s.ThemePreset = "Iskandinav";
+            s.ScheduleStartTime = "03:30";
+        });
+
+        using var other = new DownloadManagerService(Path.Combine(scope.Dir, "other.db"));
+        Assert.Equal(7, other.Settings.MaxConcurrentDownloads);
+        Assert.Equal("Iskandinav", other.Settings.ThemePreset);
+        Assert.Equal("03:30", other.Settings.ScheduleStartTime);
+        Assert.Equal(scope.DownloadDir, other.Settings.DefaultDownloadDirectory);
+    }
+
+    [Fact]
+    public void ReloadedListBringsRunningItemsBackPaused()
+    {
+        using var scope = new ManagerScope();
+        var repo = new DownloadRepository(scope.DbPath);
+        var running = new DownloadItem { Url = "http://127.0.0.1:1/a.bin", FileName = "a.bin", Status = DownloadStatus.Downloading, ProgressPercent = 40 };
+        running.Segments.Add(new SegmentState { Index = 0, StartByte = 0, EndByte = 99, DownloadedBytes = 40 });
+        repo.Upsert(running);
+        repo.Upsert(new DownloadItem { Url = "http://127.0.0.1:1/b.bin", FileName = "b.bin", Status = DownloadStatus.Completed });
+
+        using var reloaded = new DownloadManagerService(scope.DbPath);
+        var items = reloaded.GetAllItems();
+        var a = items.Single(x => x.FileName == "a.bin");
+        Assert.Equal(DownloadStatus.Paused, a.Status);
+        Assert.Equal(40, a.Segments.Single().DownloadedBytes);
+        Assert.Equal(DownloadStatus.Completed, items.Single(x => x.FileName == "b.bin").Status);
+    }
+
+    [Fact]
+    public void SchedulerStartsPausedWorkAtTheStartTime()
+    {
+        using var server = new TestServer();
+        // Keep clear of a minute change between setting the time and the next tick.
+        if (DateTime.Now.Second > 55) Thread.Sleep((61 - DateTime.Now.Second) * 1000);
+        using var scope = new ManagerScope(s =>
+        {
+            s.SchedulerEnabled = true;
+            s.ScheduleStartTime = DateTime.Now.ToString("HH:mm");
+            s.ScheduleStopTime = DateTime.Now.AddHours(2).ToString("HH:mm");
+        });
+        var item = scope.Manager.AddDownload(server.Add("night.bin", ManagerScope.RandomBytes(4000)), startImmediately: false);
+
+        Assert.Equal(DownloadStatus.Completed, scope.WaitFor(item.Id, x => x.Status == DownloadStatus.Completed, 10).Status);
+    }
+}
