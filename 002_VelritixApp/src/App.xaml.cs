@@ -10,11 +10,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using Velritix.Core.Downloader;
 using Velritix.Core.Licensing;
 using Velritix.Core.Models;
-using Velritix.Core.Scheduler;
-using Velritix.Core.Services;
 using Velritix.Core.Storage;
 using Velritix.App.Dialogs;
 using Velritix.App.Services;
@@ -72,7 +69,7 @@ namespace Velritix.App
                 // The licence dialog may be the only window; without explicit shutdown mode,
                 // closing it would end the app before the main window is created.
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                var dlg = new Dialogs.LicenseDialog(licenseService, forceActivation: true);
+                var dlg = new Dialogs.LicenseDialog(licenseService, requireActivation: true);
                 var dlgResult = dlg.ShowDialog();
                 // Status is read again after the dialog, so a dialog returning true without
                 // activating still ends the app.

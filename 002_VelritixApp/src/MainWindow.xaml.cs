@@ -404,11 +404,11 @@ namespace Velritix.App
             {
                 "active" => it.Status < DownloadStatus.Completed,
                 "done" => it.Status == DownloadStatus.Completed,
-                "cat_video" => it.Category == DownloadCategory.Video,
-                "cat_music" => it.Category == DownloadCategory.Music,
-                "cat_archive" => it.Category == DownloadCategory.Archive,
-                "cat_docs" => it.Category == DownloadCategory.Document,
-                "cat_prog" => it.Category == DownloadCategory.Program,
+                "cat_video" => it.Category == DownloadCategory.Videolar,
+                "cat_music" => it.Category == DownloadCategory.Muzik,
+                "cat_archive" => it.Category == DownloadCategory.Sikistirilmis,
+                "cat_docs" => it.Category == DownloadCategory.Belgeler,
+                "cat_prog" => it.Category == DownloadCategory.Programlar,
                 _ => true
             };
         }
@@ -426,11 +426,11 @@ namespace Velritix.App
             NavAll.Content = $"📂 Tümü ({all.Count})";
             NavActive.Content = $"⚡ Aktif / Kuyruk ({active})";
             NavDone.Content = $"✅ Tamamlananlar ({done})";
-            NavVideo.Content = $"🎬 Videolar ({all.Count(x => x.Category == DownloadCategory.Video)})";
-            NavMusic.Content = $"🎵 Müzik / Ses ({all.Count(x => x.Category == DownloadCategory.Music)})";
-            NavArchive.Content = $"📦 Sıkıştırılmış ({all.Count(x => x.Category == DownloadCategory.Archive)})";
-            NavDocs.Content = $"📄 Belgeler ({all.Count(x => x.Category == DownloadCategory.Document)})";
-            NavPrograms.Content = $"💿 Programlar ({all.Count(x => x.Category == DownloadCategory.Program)})";
+            NavVideo.Content = $"🎬 Videolar ({all.Count(x => x.Category == DownloadCategory.Videolar)})";
+            NavMusic.Content = $"🎵 Müzik / Ses ({all.Count(x => x.Category == DownloadCategory.Muzik)})";
+            NavArchive.Content = $"📦 Sıkıştırılmış ({all.Count(x => x.Category == DownloadCategory.Sikistirilmis)})";
+            NavDocs.Content = $"📄 Belgeler ({all.Count(x => x.Category == DownloadCategory.Belgeler)})";
+            NavPrograms.Content = $"💿 Programlar ({all.Count(x => x.Category == DownloadCategory.Programlar)})";
 
             TopNavAll.Content = $"Tümü ({all.Count})";
             TopNavActive.Content = $"Aktif ({active})";
@@ -514,7 +514,7 @@ namespace Velritix.App
         {
             var status = _manager.LicenseService.GetCurrentStatus();
             string text = status.IsActivated ? 
-                (status.Edition == LicenseEdition.Trial ? $"✓ Deneme ({status.DaysRemaining} gün)" : $"✓ Brisadex {status.Edition}") : 
+                (status.Edition == LicenseEdition.Demo ? $"✓ Deneme ({status.DaysRemaining} gün)" : $"✓ Brisadex {status.Edition}") : 
                 "🔒 Lisanssız";
             SidebarLicenseTitle.Text = text;
             SidebarLicenseSub.Text = status.OwnerName;
@@ -621,14 +621,14 @@ namespace Velritix.App
 
             // Confirmation is asked only when a download is running, queued or processing.
             // Otherwise the list is cleared without prompting.
-            bool anyActive = all.Any(x => x.Model.Status is DownloadStatus.Downloading or DownloadStatus.Queued or DownloadStatus.Processing);
+            bool anyActive = all.Any(x => x.Model.Status is DownloadStatus.Downloading or DownloadStatus.Queued or DownloadStatus.PostProcessing);
             if (anyActive && MessageBox.Show(this, "Şu an devam eden indirmeler var. Tümü durdurulup listeden temizlensin mi? (İndirilen dosyalar diskten silinmez.)", 
                                             "Tümünü Listeden Temizle", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
             }
 
-            foreach (var vm in all) _manager.Delete(vm.Id, deleteFile: false);
+            foreach (var vm in all) _manager.Delete(vm.Id, deleteDiskFile: false);
             UpdateSelectionUi();
         }
 
@@ -711,7 +711,7 @@ namespace Velritix.App
         {
             var sel = GetCheckedOrSelectedRows();
             if (sel.Count == 0) return;
-            foreach (var row in sel) _manager.Delete(row.Id, deleteFile: false);
+            foreach (var row in sel) _manager.Delete(row.Id, deleteDiskFile: false);
             UpdateSelectionUi();
         }
 
@@ -722,7 +722,7 @@ namespace Velritix.App
             string txt = sel.Count == 1 ? $"\"{sel[0].FileName}\" hem listeden hem de diskten kalıcı olarak silinsin mi?" : $"Seçili {sel.Count} dosya hem listeden hem de diskten kalıcı olarak silinsin mi?";
             if (MessageBox.Show(this, txt, "Kalıcı Silme Onayı", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
-            foreach (var row in sel) _manager.Delete(row.Id, deleteFile: true);
+            foreach (var row in sel) _manager.Delete(row.Id, deleteDiskFile: true);
             UpdateSelectionUi();
         }
 
@@ -814,7 +814,7 @@ namespace Velritix.App
 
         private void License_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new LicenseDialog(_manager.LicenseService, isRevoked: false) { Owner = this };
+            var dlg = new LicenseDialog(_manager.LicenseService, requireActivation: false) { Owner = this };
             dlg.ShowDialog();
             var status = _manager.LicenseService.GetCurrentStatus();
             // Closing the license dialog without a valid, activated license exits the app.

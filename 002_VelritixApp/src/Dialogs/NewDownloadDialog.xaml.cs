@@ -99,12 +99,12 @@ public partial class NewDownloadDialog : Window
     {
         var type = UrlInspector.DetectEngine(UrlBox.Text.Trim());
         // Quality only applies to media and HLS links, so it is disabled for plain HTTP files.
-        QualityCombo.IsEnabled = type != DownloadEngineType.Http;
+        QualityCombo.IsEnabled = type != DownloadEngineType.DirectHttp;
         
         ProbeInfoText.Text = type switch
         {
-            DownloadEngineType.Media => "🎬 Medya/YouTube algılandı — 4K/MP4/MKV/MP3 kalitesini seçebilirsiniz.",
-            DownloadEngineType.Hls => "📡 HLS (.m3u8) akışı algılandı — paralel indirilip MP4/MKV olarak birleştirilir.",
+            DownloadEngineType.MediaYtDlp => "🎬 Medya/YouTube algılandı — 4K/MP4/MKV/MP3 kalitesini seçebilirsiniz.",
+            DownloadEngineType.HlsStream => "📡 HLS (.m3u8) akışı algılandı — paralel indirilip MP4/MKV olarak birleştirilir.",
             _ => "⚡ Doğrudan dosya linki — Çok parçalı HTTP/2 motoru kullanılacak."
         };
     }
@@ -133,7 +133,7 @@ public partial class NewDownloadDialog : Window
         try
         {
             var type = UrlInspector.DetectEngine(url);
-            if (type == DownloadEngineType.Media)
+            if (type == DownloadEngineType.MediaYtDlp)
             {
                 var probe = await _manager.ProbeMediaAsync(url, token).ConfigureAwait(true);
                 if (probe.Ok)
@@ -152,7 +152,7 @@ public partial class NewDownloadDialog : Window
                     ProbeInfoText.Text = "ℹ Ön izleme alınamadı; indirme başlatıldığında doğrudan çekilecek.";
                 }
             }
-            else if (type == DownloadEngineType.Http)
+            else if (type == DownloadEngineType.DirectHttp)
             {
                 // Empty strings are passed for the three extra probe arguments.
                 var probe = await _manager.ProbeHttpAsync(url, "", "", "", token).ConfigureAwait(true);
