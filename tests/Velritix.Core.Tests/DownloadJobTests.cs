@@ -14,7 +14,8 @@ public class DownloadJobTests
         using var server = new TestServer();
         using var scope = new ManagerScope();
         var body = ManagerScope.RandomBytes(1_000_003);
-        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("data.bin", body), segments: 4));
+        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("data.bin", body), segments: 4,
+            cookies: "oturum=42", referer: "https://ref.example/", userAgent: "VelritixTest/1"));
 
         Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.Equal(Path.Combine(scope.DownloadDir, "data.bin"), item.FinalFilePath);
@@ -22,6 +23,7 @@ public class DownloadJobTests
         Assert.Equal(4, item.Segments.Count);
         Assert.All(item.Segments, s => Assert.Equal(SegmentStatus.Done, s.Status));
         Assert.False(File.Exists(item.PartFilePath));
+        Assert.Equal("oturum=42|https://ref.example/|VelritixTest/1", server.LastClientHeaders);
 
         // A second download of the same name does not overwrite the first file.
         var again = scope.WaitDone(scope.Manager.AddDownload(server.Add("data.bin", body)));
@@ -138,6 +140,10 @@ public class DownloadJobTests
         var missing = await scope.Manager.ProbeHttpAsync(server.BaseUrl + "/yok.bin");
         Assert.False(missing.Ok);
         Assert.Contains("404", missing.Error);
+
+        var failed = scope.WaitDone(scope.Manager.AddDownload(server.BaseUrl + "/yok.bin"));
+        Assert.Equal(DownloadStatus.Error, failed.Status);
+        Assert.Contains("404", failed.ErrorMessage);
     }
 
     [Fact]
@@ -176,17 +182,21 @@ public class DownloadJobTests
     {
         using var scope = new ManagerScope();
         var repo = new DownloadRepository(scope.DbPath);
-        var running = new DownloadItem { Url = "http://127.0.0.1:1/a.bin", FileName = "a.bin", Status = DownloadStatus.Downloading, ProgressPercent = 40 };
-        running.Segments.Add(new SegmentState { Index = 0, StartByte = 0, EndByte = 99, DownloadedBytes = 40 });
-        repo.Upsert(running);
-        repo.Upsert(new DownloadItem { Url = "http://127.0.0.1:1/b.bin", FileName = "b.bin", Status = DownloadStatus.Completed });
+        var states = new[] { DownloadStatus.Probing, DownloadStatus.Downloading, DownloadStatus.Queued, DownloadStatus.Completed };
+        foreach (var state in states)
+        {
+            var item = new DownloadItem { Url = "http://127.0.0.1:1/" + state, FileName = state.ToString(), Status = state };
+            item.Segments.Add(new SegmentState { Index = 0, StartByte = 0, EndByte = 99, DownloadedBytes = 40 });
+            repo.Upsert(item);
+        }
 
         using var reloaded = new DownloadManagerService(scope.DbPath);
-        var items = reloaded.GetAllItems();
-        var a = items.Single(x => x.FileName == "a.bin");
-        Assert.Equal(DownloadStatus.Paused, a.Status);
-        Assert.Equal(40, a.Segments.Single().DownloadedBytes);
-        Assert.Equal(DownloadStatus.Completed, items.Single(x => x.FileName == "b.bin").Status);
+        var items = reloaded.GetAllItems().ToDictionary(x => x.FileName);
+        Assert.Equal(DownloadStatus.Paused, items["Probing"].Status);
+        Assert.Equal(DownloadStatus.Paused, items["Downloading"].Status);
+        Assert.Equal(DownloadStatus.Paused, items["Queued"].Status);
+        Assert.Equal(DownloadStatus.Completed, items["Completed"].Status);
+        Assert.Equal(40, items["Downloading"].Segments.Single().DownloadedBytes);
     }
 
     [Fact]

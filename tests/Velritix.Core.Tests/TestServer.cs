@@ -20,6 +20,8 @@ public sealed class TestServer : IDisposable
     private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, Route> _routes = new();
     public ConcurrentBag<long> RangeStarts { get; } = new();
+    /// <summary>Cookie, Referer and User-Agent of the last request, joined by '|'.</summary>
+    public string LastClientHeaders { get; private set; } = string.Empty;
     public string BaseUrl { get; }
 
     public TestServer()
@@ -55,6 +57,7 @@ public sealed class TestServer : IDisposable
         var resp = ctx.Response;
         try
         {
+            LastClientHeaders = $"{ctx.Request.Headers["Cookie"]}|{ctx.Request.Headers["Referer"]}|{ctx.Request.Headers["User-Agent"]}";
             if (!_routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out var route))
             {
                 resp.StatusCode = 404;
