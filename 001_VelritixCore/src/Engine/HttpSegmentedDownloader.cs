@@ -62,7 +62,7 @@ namespace Velritix.Core.Engine
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (OperationCanceledException) { result.Error = "Sunucu yanıt vermedi (zaman aşımı)."; }
-            catch (Exception ex) when (ex is HttpRequestException or UriFormatException or InvalidOperationException)
+            catch (Exception ex) when (ex is HttpRequestException or UriFormatException or InvalidOperationException or NotSupportedException)
             {
                 result.Error = ex.Message;
             }
