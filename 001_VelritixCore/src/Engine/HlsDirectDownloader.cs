@@ -48,8 +48,9 @@ namespace Velritix.Core.Engine
             Directory.CreateDirectory(tmpDir);
             string SegmentPath(int i) => Path.Combine(tmpDir, $"seg_{i:D5}.ts");
 
-            int done = Enumerable.Range(0, segmentUris.Count).Count(i => File.Exists(SegmentPath(i)));
-            item.DownloadedBytes = Enumerable.Range(0, segmentUris.Count).Where(i => File.Exists(SegmentPath(i))).Sum(i => new FileInfo(SegmentPath(i)).Length);
+            var finished = Enumerable.Range(0, segmentUris.Count).Where(i => File.Exists(SegmentPath(i))).ToHashSet();
+            int done = finished.Count;
+            item.DownloadedBytes = finished.Sum(i => new FileInfo(SegmentPath(i)).Length);
             item.TotalBytes = 0;
             item.Status = DownloadStatus.Downloading;
             var clock = Stopwatch.StartNew();
@@ -72,7 +73,7 @@ namespace Velritix.Core.Engine
             Report();
 
             var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, item.SegmentCount), CancellationToken = ct };
-            await Parallel.ForEachAsync(Enumerable.Range(0, segmentUris.Count).Where(i => !File.Exists(SegmentPath(i))), options, async (i, token) =>
+            await Parallel.ForEachAsync(Enumerable.Range(0, segmentUris.Count).Where(i => !finished.Contains(i)), options, async (i, token) =>
             {
                 // A segment counts as finished only once its whole body is renamed into place.
                 string partPath = SegmentPath(i) + ".part";
