@@ -72,22 +72,23 @@ public class DownloadJobTests
     public void StartAllAndPauseAllMoveTheWholeList()
     {
         using var server = new TestServer();
-        using var scope = new ManagerScope();
+        // More items than slots: pausing the running one must not start a queued one.
+        using var scope = new ManagerScope(s => s.MaxConcurrentDownloads = 2);
         var body = ManagerScope.RandomBytes(1_500_000);
-        var a = scope.Manager.AddDownload(server.Add("a.bin", body, throttleMs: 25), startImmediately: false);
-        var b = scope.Manager.AddDownload(server.Add("b.bin", body, throttleMs: 25), startImmediately: false);
-        Assert.Equal(DownloadStatus.Paused, a.Status);
+        var items = new[] { "a.bin", "b.bin", "c.bin" }
+            .Select(name => scope.Manager.AddDownload(server.Add(name, body, throttleMs: 25), startImmediately: false)).ToList();
+        Assert.Equal(DownloadStatus.Paused, items[0].Status);
 
         scope.Manager.StartAll();
-        scope.WaitFor(a.Id, x => x.DownloadedBytes > 0);
-        scope.WaitFor(b.Id, x => x.DownloadedBytes > 0);
+        scope.WaitFor(items[0].Id, x => x.DownloadedBytes > 0);
+        scope.WaitFor(items[1].Id, x => x.DownloadedBytes > 0);
         scope.Manager.PauseAll();
+        Thread.Sleep(500);
         Assert.All(scope.Manager.GetAllItems(), x => Assert.Equal(DownloadStatus.Paused, x.Status));
+        Assert.Equal(0, scope.Manager.GetAllItems().Single(x => x.Id == items[2].Id).DownloadedBytes);
 
-        Thread.Sleep(300);
         scope.Manager.StartAll();
-        Assert.Equal(body, File.ReadAllBytes(scope.WaitDone(a).FinalFilePath));
-        Assert.Equal(body, File.ReadAllBytes(scope.WaitDone(b).FinalFilePath));
+        Assert.All(items, x => Assert.Equal(body, File.ReadAllBytes(scope.WaitDone(x).FinalFilePath)));
     }
 
     [Fact]
@@ -98,13 +99,21 @@ public class DownloadJobTests
         var keep = scope.WaitDone(scope.Manager.AddDownload(server.Add("keep.txt", ManagerScope.RandomBytes(1000))));
         var drop = scope.WaitDone(scope.Manager.AddDownload(server.Add("drop.txt", ManagerScope.RandomBytes(1000))));
 
+        var running = scope.Manager.AddDownload(server.Add("running.bin", ManagerScope.RandomBytes(2_000_000), throttleMs: 25));
+        scope.WaitFor(running.Id, x => x.DownloadedBytes > 0);
+
         scope.Manager.Delete(keep.Id);
         scope.Manager.Delete(drop.Id, deleteDiskFile: true);
+        scope.Manager.Delete(running.Id, deleteDiskFile: true);
+        Thread.Sleep(500);
 
         Assert.Empty(scope.Manager.GetAllItems());
         Assert.True(File.Exists(keep.FinalFilePath));
         Assert.False(File.Exists(drop.FinalFilePath));
-        Assert.Empty(new DownloadRepository(scope.DbPath).LoadAll());
+        Assert.False(File.Exists(running.PartFilePath));
+        // The cancelled task does not write the deleted item back.
+        using var reloaded = new DownloadManagerService(scope.DbPath);
+        Assert.Empty(reloaded.GetAllItems());
     }
 
     [Fact]
@@ -112,18 +121,25 @@ public class DownloadJobTests
     {
         using var server = new TestServer();
         using var scope = new ManagerScope();
-        for (int i = 1; i <= 3; i++) server.Add($"part{i:D2}.bin", ManagerScope.RandomBytes(5000 + i));
+        var bodies = new Dictionary<string, byte[]>();
+        foreach (var path in new[] { "part01.bin", "part02.bin", "part03.bin", "a/ayni.bin", "b/ayni.bin" })
+        {
+            var body = ManagerScope.RandomBytes(5000 + bodies.Count);
+            bodies[server.Add(path, body)] = body;
+        }
 
-        var urls = BatchUrlExpander.ExpandInput(server.BaseUrl + "/part[01-03].bin");
+        // The two URLs that end in one name come first, so they start at the same moment.
+        var urls = BatchUrlExpander.ExpandInput($"{server.BaseUrl}/[a-b]/ayni.bin\n{server.BaseUrl}/part[01-03].bin");
         var items = scope.Manager.AddBatchDownloads(urls, Path.Combine(scope.Dir, "batch"));
 
-        Assert.Equal(3, items.Count);
+        Assert.Equal(5, items.Count);
         foreach (var item in items.Select(scope.WaitDone))
         {
-            Assert.Equal(DownloadStatus.Completed, item.Status);
+            Assert.True(item.Status == DownloadStatus.Completed, item.ErrorMessage);
             Assert.Equal(Path.Combine(scope.Dir, "batch"), item.SaveDirectory);
-            Assert.Equal(5000 + int.Parse(item.FileName[4..6]), new FileInfo(item.FinalFilePath).Length);
+            Assert.Equal(bodies[item.Url], File.ReadAllBytes(item.FinalFilePath));
         }
+        Assert.Equal(new[] { "ayni (1).bin", "ayni.bin" }, items.Select(x => x.FileName).Where(x => x.StartsWith("ayni")).Order());
     }
 
     [Fact]

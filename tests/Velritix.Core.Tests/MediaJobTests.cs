@@ -34,7 +34,10 @@ public class MediaJobTests
             "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=200000,RESOLUTION=320x240\nlow/missing.m3u8\n" +
             "#EXT-X-STREAM-INF:BANDWIDTH=900000,RESOLUTION=128x96\nhigh.m3u8\n"));
 
-        var added = scope.Manager.AddDownload(server.BaseUrl + "/live/master.m3u8?token=1", segments: 2);
+        // Relative URIs resolve against the address the redirect leads to.
+        server.AddRedirect("watch/master.m3u8", "/live/master.m3u8");
+
+        var added = scope.Manager.AddDownload(server.BaseUrl + "/watch/master.m3u8?token=1", segments: 2);
         Assert.Equal(DownloadEngineType.HlsStream, added.EngineType);
         var item = scope.WaitDone(added);
 
@@ -79,6 +82,16 @@ public class MediaJobTests
         Assert.Equal("clip.mp4", item.FileName);
         Assert.Equal(body, File.ReadAllBytes(item.FinalFilePath));
         Assert.Equal(body.Length, item.TotalBytes);
+
+        // A given name names the file, with the extension yt-dlp writes; "mkv" gives Matroska.
+        var named = scope.Manager.AddDownload(url, "film.mp4", mediaQuality: "mkv", startImmediately: false);
+        named.EngineType = DownloadEngineType.MediaYtDlp;
+        scope.Manager.StartOrResume(named.Id);
+        var mkv = scope.WaitDone(named);
+
+        Assert.True(mkv.Status == DownloadStatus.Completed, mkv.ErrorMessage);
+        Assert.Equal(Path.Combine(scope.DownloadDir, "film.mkv"), mkv.FinalFilePath);
+        Assert.Equal(new byte[] { 0x1A, 0x45, 0xDF, 0xA3 }, File.ReadAllBytes(mkv.FinalFilePath)[..4]);
     }
 
     [Fact]

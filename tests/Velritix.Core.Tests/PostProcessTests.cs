@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using Velritix.Core.Models;
 using Xunit;
 
@@ -45,17 +44,22 @@ public class PostProcessTests
     }
 
     [Fact]
-    public void DefenderStandInFlagsEicar()
+    public void FlaggedZipEndsInErrorAndIsNotUnpacked()
     {
         Environment.SetEnvironmentVariable("PATH", StubsDir() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         using var server = new TestServer();
-        using var scope = new ManagerScope(s => s.AutoDefenderScan = true);
+        using var scope = new ManagerScope(s => { s.AutoExtractZip = true; s.AutoDefenderScan = true; });
         string eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR" + "-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(archive.CreateEntry("eicar.com", CompressionLevel.NoCompression).Open()))
+            writer.Write(eicar);
 
-        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("eicar.com", Encoding.ASCII.GetBytes(eicar))));
+        var item = scope.WaitDone(scope.Manager.AddDownload(server.Add("supheli.zip", zip.ToArray())));
 
         Assert.Equal(DownloadStatus.Error, item.Status);
         Assert.Contains("Defender", item.ErrorMessage);
+        Assert.False(Directory.Exists(Path.Combine(scope.DownloadDir, "supheli")));
     }
 
     private static string StubsDir()

@@ -15,6 +15,7 @@ public sealed class TestServer : IDisposable
         public string ContentType = "application/octet-stream";
         /// <summary>Pause after every 16 KB written, to make a download slow enough to pause.</summary>
         public int ThrottleMs;
+        public string? RedirectTo;
     }
 
     private readonly HttpListener _listener = new();
@@ -42,6 +43,8 @@ public sealed class TestServer : IDisposable
         return $"{BaseUrl}/{path}";
     }
 
+    public void AddRedirect(string path, string target) => _routes["/" + path] = new Route { RedirectTo = target };
+
     private async Task AcceptLoop()
     {
         while (_listener.IsListening)
@@ -61,6 +64,12 @@ public sealed class TestServer : IDisposable
             if (!_routes.TryGetValue(ctx.Request.Url!.AbsolutePath, out var route))
             {
                 resp.StatusCode = 404;
+                resp.Close();
+                return;
+            }
+            if (route.RedirectTo != null)
+            {
+                resp.Redirect(route.RedirectTo);
                 resp.Close();
                 return;
             }

@@ -227,12 +227,8 @@ namespace Velritix.Core.Engine
         public void PauseAll()
         {
             _postQueuePending = false;
-            foreach (var id in _activeCts.Keys.ToList())
-            {
-                // Pause is called on a snapshot of the keys, because Pause removes entries from
-                // _activeCts.
-                Pause(id);
-            }
+            // Queued items are paused first, so the PumpQueue inside each Pause below finds
+            // nothing left to start.
             lock (_itemsLock)
             {
                 foreach (var item in _items.Where(x => x.Status == DownloadStatus.Queued))
@@ -241,6 +237,12 @@ namespace Velritix.Core.Engine
                     item.StatusDetail = "Duraklatıldı";
                     _repo.Upsert(item);
                 }
+            }
+            foreach (var id in _activeCts.Keys.ToList())
+            {
+                // Pause is called on a snapshot of the keys, because Pause removes entries from
+                // _activeCts.
+                Pause(id);
             }
             ListChanged?.Invoke();
         }
@@ -313,7 +315,17 @@ namespace Velritix.Core.Engine
                 if (persistSw.ElapsedMilliseconds - lastPersistMs >= 800)
                 {
                     lastPersistMs = persistSw.ElapsedMilliseconds;
-                    _repo.Upsert(it);
+                    Persist();
+                }
+            }
+
+            // Writes the item only while it is still in the list, so a task that Delete cancelled
+            // does not bring its row back.
+            void Persist()
+            {
+                lock (_itemsLock)
+                {
+                    if (_items.Contains(item)) _repo.Upsert(item);
                 }
             }
 
@@ -373,7 +385,7 @@ namespace Velritix.Core.Engine
                 {
                     toDispose.Dispose();
                 }
-                _repo.Upsert(item);
+                Persist();
                 ItemUpdated?.Invoke(item);
                 // Frees this slot and starts the next queued item, then checks whether the whole
                 // queue is done.

@@ -32,12 +32,11 @@ namespace Velritix.Core.Engine
             if (string.IsNullOrEmpty(ffmpeg))
                 throw new InvalidOperationException("FFmpeg bulunamadı; HLS akışı birleştirilemiyor. Ayarlar'dan FFmpeg yolunu girin.");
 
-            var playlistUri = new Uri(item.Url);
-            string playlist = await GetStringAsync(item, playlistUri, ct).ConfigureAwait(false);
+            // Relative URIs resolve against the address each playlist came from after redirects.
+            var (playlist, playlistUri) = await GetStringAsync(item, new Uri(item.Url), ct).ConfigureAwait(false);
             if (playlist.Contains("#EXT-X-STREAM-INF", StringComparison.OrdinalIgnoreCase))
             {
-                playlistUri = PickVariant(playlist, playlistUri, item.MediaQuality);
-                playlist = await GetStringAsync(item, playlistUri, ct).ConfigureAwait(false);
+                (playlist, playlistUri) = await GetStringAsync(item, PickVariant(playlist, playlistUri, item.MediaQuality), ct).ConfigureAwait(false);
             }
             var segmentUris = playlist.Split('\n').Select(l => l.Trim())
                 .Where(l => l.Length > 0 && !l.StartsWith('#'))
@@ -66,7 +65,7 @@ namespace Velritix.Core.Engine
                     item.ProgressPercent = done * 100.0 / segmentUris.Count;
                     item.EtaSeconds = done > 0 && item.SpeedBytesPerSec > 0
                         ? item.DownloadedBytes / (double)done * (segmentUris.Count - done) / item.SpeedBytesPerSec : -1;
-                    item.StatusDetail = $"HLS indiriliyor ({done}/{segmentUris.Count} parça)";
+                    item.StatusDetail = HttpSegmentedDownloader.ProgressMeter.Detail($"HLS indiriliyor ({done}/{segmentUris.Count} parça)", item);
                 }
                 progress(item);
             }
@@ -98,6 +97,7 @@ namespace Velritix.Core.Engine
                 Report();
             }).ConfigureAwait(false);
 
+            item.SpeedBytesPerSec = 0;
             item.StatusDetail = "FFmpeg ile birleştiriliyor...";
             progress(item);
             string joined = Path.Combine(tmpDir, "joined.ts");
@@ -117,6 +117,7 @@ namespace Velritix.Core.Engine
             }
             Directory.CreateDirectory(Path.GetDirectoryName(item.FinalFilePath)!);
             await RemuxAsync(ffmpeg, joined, item.FinalFilePath, ct).ConfigureAwait(false);
+            File.Delete(item.PartFilePath);
 
             item.TotalBytes = item.DownloadedBytes;
             item.ProgressPercent = 100;
@@ -151,13 +152,13 @@ namespace Velritix.Core.Engine
             return fitting.Uri ?? variants.OrderBy(v => v.Height).ThenBy(v => v.Bandwidth).First().Uri;
         }
 
-        private async Task<string> GetStringAsync(DownloadItem item, Uri uri, CancellationToken ct)
+        private async Task<(string Text, Uri FinalUri)> GetStringAsync(DownloadItem item, Uri uri, CancellationToken ct)
         {
             using var req = HttpSegmentedDownloader.CreateRequest(uri.ToString(), item.Cookies, item.Referer, item.UserAgent);
             using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
                 throw new InvalidOperationException($"Oynatma listesi alınamadı: HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");
-            return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            return (await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false), resp.RequestMessage?.RequestUri ?? uri);
         }
 
         private static async Task RemuxAsync(string ffmpeg, string input, string output, CancellationToken ct)

@@ -131,7 +131,7 @@ namespace Velritix.Core.Engine
                 item.Segments.Clear();
                 item.Segments.AddRange(segments);
             }
-            using var fs = new FileStream(item.PartFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+            using var fs = new FileStream(item.PartFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
             fs.SetLength(total);
         }
 
@@ -141,7 +141,7 @@ namespace Velritix.Core.Engine
             lock (item.Segments) segments = item.Segments.ToList();
             item.DownloadedBytes = segments.Sum(s => Math.Min(s.DownloadedBytes, s.TotalLength));
             item.Status = DownloadStatus.Downloading;
-            item.StatusDetail = $"İndiriliyor ({segments.Count} parça)";
+            meter.Label = $"İndiriliyor ({segments.Count} parça)";
             meter.Report(force: true);
 
             // One failed segment stops the others; the user's cancel stays a pause.
@@ -184,7 +184,7 @@ namespace Velritix.Core.Engine
                 throw new InvalidOperationException($"Parça {seg.Index + 1} alınamadı: HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");
 
             await using var input = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var output = new FileStream(item.PartFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, ChunkSize, useAsync: true);
+            await using var output = new FileStream(item.PartFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, ChunkSize, useAsync: true);
             output.Seek(seg.CurrentOffset, SeekOrigin.Begin);
             var buffer = new byte[ChunkSize];
             while (seg.RemainingBytes > 0)
@@ -210,11 +210,11 @@ namespace Velritix.Core.Engine
 
             item.DownloadedBytes = 0;
             item.Status = DownloadStatus.Downloading;
-            item.StatusDetail = "İndiriliyor (tek akış)";
+            meter.Label = "İndiriliyor (tek akış)";
             meter.Report(force: true);
 
             await using var input = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var output = new FileStream(item.PartFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, ChunkSize, useAsync: true);
+            await using var output = new FileStream(item.PartFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, ChunkSize, useAsync: true);
             var buffer = new byte[ChunkSize];
             int read;
             while ((read = await input.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
@@ -235,16 +235,25 @@ namespace Velritix.Core.Engine
         }
 
         /// <summary>
-        /// dir/fileName, or "name (1).ext", "name (2).ext"... when that file already exists.
+        /// dir/fileName, or "name (1).ext", "name (2).ext"... when that file or its .kdmpart
+        /// already exists. The empty .kdmpart it creates claims the name, so downloads that start
+        /// at the same moment never share one.
         /// </summary>
         internal static string UniquePath(string dir, string fileName)
         {
+            Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, fileName);
             string stem = Path.GetFileNameWithoutExtension(fileName);
             string ext = Path.GetExtension(fileName);
-            for (int i = 1; File.Exists(path); i++) path = Path.Combine(dir, $"{stem} ({i}){ext}");
+            lock (NameLock)
+            {
+                for (int i = 1; File.Exists(path) || File.Exists(path + ".kdmpart"); i++) path = Path.Combine(dir, $"{stem} ({i}){ext}");
+                File.Create(path + ".kdmpart").Dispose();
+            }
             return path;
         }
+
+        private static readonly object NameLock = new();
 
         public void Dispose() => _http.Dispose();
 
@@ -260,6 +269,9 @@ namespace Velritix.Core.Engine
             private readonly object _lock = new();
             private long _lastBytes;
             private double _lastSec;
+
+            /// <summary>What the download is doing; StatusDetail is this with size, speed and time left.</summary>
+            public string Label { get; set; } = string.Empty;
 
             public ProgressMeter(DownloadItem item, Action<DownloadItem> progress)
             {
@@ -290,8 +302,24 @@ namespace Velritix.Core.Engine
                     _item.ProgressPercent = total > 0 ? Math.Min(100.0, _item.DownloadedBytes * 100.0 / total) : 0;
                     _item.EtaSeconds = total > 0 && _item.SpeedBytesPerSec > 0
                         ? (total - _item.DownloadedBytes) / _item.SpeedBytesPerSec : -1;
+                    _item.StatusDetail = Detail(Label, _item);
                 }
                 _progress(_item);
+            }
+
+            /// <summary>
+            /// "label · 1.2 MB / 3.0 MB · 300 KB/sn · 0:08 kaldı", shared by every engine; the size
+            /// stands alone while the total is unknown, and the time only once it is known.
+            /// </summary>
+            internal static string Detail(string label, DownloadItem item)
+            {
+                string size = item.TotalBytes > 0
+                    ? $"{UrlInspector.FormatBytes(item.DownloadedBytes)} / {UrlInspector.FormatBytes(item.TotalBytes)}"
+                    : UrlInspector.FormatBytes(item.DownloadedBytes);
+                string text = $"{label} · {size} · {UrlInspector.FormatSpeed(item.SpeedBytesPerSec)}";
+                if (item.EtaSeconds < 0) return text;
+                var eta = TimeSpan.FromSeconds(Math.Ceiling(item.EtaSeconds));
+                return text + $" · {(int)eta.TotalHours}:{eta:mm\\:ss} kaldı";
             }
         }
     }

@@ -29,7 +29,7 @@ namespace Velritix.Core.Engine
 
             var lines = new List<string>();
             var (exitCode, lastError) = await RunAsync(ytdlp,
-                new[] { "--dump-single-json", "--no-playlist", "--no-warnings", "--cache-dir", AppPaths.MediaCacheDirectory, url },
+                new[] { "--dump-single-json", "--no-playlist", "--no-warnings", "--cache-dir", AppPaths.MediaCacheDirectory }.Concat(JsRuntimeArgs(settings)).Append(url),
                 lines.Add, ct).ConfigureAwait(false);
             if (exitCode != 0)
                 return new MediaProbeInfo { Error = lastError ?? $"yt-dlp çıkış kodu {exitCode}" };
@@ -68,11 +68,14 @@ namespace Velritix.Core.Engine
                 "--progress-template", $"download:{ProgressTag} %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s %(progress.speed)s %(progress.eta)s",
                 "--print", $"after_move:{FileTag} %(filepath)s",
                 "--cache-dir", AppPaths.MediaCacheDirectory,
-                "-P", item.SaveDirectory, "-o", "%(title)s.%(ext)s"
+                "-P", item.SaveDirectory, "-o", OutputTemplate(item)
             };
             string q = item.MediaQuality;
             if (q is "mp3" or "m4a" or "wav") args.AddRange(new[] { "-x", "--audio-format", q });
             else if (q is "2160" or "1080" or "720" or "480") args.AddRange(new[] { "-S", "res:" + q });
+            else if (q == "mkv") args.AddRange(new[] { "--remux-video", "mkv" });
+            if (settings.GlobalSpeedLimitKBps > 0) args.AddRange(new[] { "--limit-rate", settings.GlobalSpeedLimitKBps + "K" });
+            args.AddRange(JsRuntimeArgs(settings));
 
             string ffmpeg = AppPaths.DetectFfmpeg(settings.FfmpegPath);
             if (!string.IsNullOrEmpty(ffmpeg)) args.AddRange(new[] { "--ffmpeg-location", ffmpeg });
@@ -99,7 +102,7 @@ namespace Velritix.Core.Engine
                 item.ProgressPercent = total > 0 ? Math.Min(100.0, downloaded * 100.0 / total) : item.ProgressPercent;
                 item.SpeedBytesPerSec = Math.Max(0, ParseDouble(f[4]));
                 item.EtaSeconds = f[5] == "NA" ? -1 : ParseDouble(f[5]);
-                item.StatusDetail = "yt-dlp ile indiriliyor...";
+                item.StatusDetail = HttpSegmentedDownloader.ProgressMeter.Detail("yt-dlp ile indiriliyor", item);
                 progress(item);
             }, ct).ConfigureAwait(false);
 
@@ -111,6 +114,24 @@ namespace Velritix.Core.Engine
             item.FinalFilePath = writtenFile;
             item.FileName = Path.GetFileName(writtenFile);
             item.TotalBytes = item.DownloadedBytes = new FileInfo(writtenFile).Length;
+        }
+
+        /// <summary>
+        /// The title names the file unless the caller gave a name other than AddDownload's default
+        /// one; a media extension on that name gives way to the one yt-dlp writes.
+        /// </summary>
+        private static string OutputTemplate(DownloadItem item)
+        {
+            if (item.FileName == UrlInspector.ExtractFileNameFromUrl(item.Url, "medya")) return "%(title)s.%(ext)s";
+            bool media = DownloadItem.DetectCategory(item.FileName, DownloadEngineType.DirectHttp, item.MediaQuality) is DownloadCategory.Videolar or DownloadCategory.Muzik;
+            return (media ? Path.GetFileNameWithoutExtension(item.FileName) : item.FileName).Replace("%", "%%") + ".%(ext)s";
+        }
+
+        /// <summary>The Node.js that yt-dlp runs site scripts with, when one is found.</summary>
+        private static string[] JsRuntimeArgs(AppSettings settings)
+        {
+            string node = AppPaths.DetectNode(settings.NodePath);
+            return string.IsNullOrEmpty(node) ? Array.Empty<string>() : new[] { "--js-runtimes", "node:" + node };
         }
 
         private static long ParseLong(string s) => (long)Math.Max(0, ParseDouble(s));

@@ -10,7 +10,7 @@ using Velritix.Core.Models;
 namespace Velritix.Core.Engine
 {
     /// <summary>
-    /// Runs after a download: SHA-256, ZIP extraction and a Defender scan as the settings ask. A
+    /// Runs after a download: SHA-256, a Defender scan and ZIP extraction as the settings ask. A
     /// hash mismatch or a threat throws, which ends the item in Error; the rest is written to
     /// PostProcessNote.
     /// </summary>
@@ -41,20 +41,7 @@ namespace Velritix.Core.Engine
                 }
             }
 
-            if (settings.AutoExtractZip && string.Equals(Path.GetExtension(file), ".zip", StringComparison.OrdinalIgnoreCase))
-            {
-                string target = Path.Combine(Path.GetDirectoryName(file)!, Path.GetFileNameWithoutExtension(file));
-                try
-                {
-                    await Task.Run(() => ZipFile.ExtractToDirectory(file, target, overwriteFiles: true), ct).ConfigureAwait(false);
-                    notes.Add("ZIP açıldı → " + target);
-                }
-                catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
-                {
-                    notes.Add("ZIP açılamadı: " + ex.Message);
-                }
-            }
-
+            // The scan comes before extraction, so a flagged archive is never unpacked.
             if (settings.AutoDefenderScan)
             {
                 string scanner = AppPaths.FindTool(string.Empty, DefenderPath, "MpCmdRun.exe");
@@ -70,6 +57,20 @@ namespace Velritix.Core.Engine
                     if (exitCode == 2)
                         throw new InvalidOperationException("Defender tehdit buldu: " + Path.GetFileName(file));
                     notes.Add(exitCode == 0 ? "Defender: temiz ✓" : $"Defender taraması tamamlanamadı (kod {exitCode})");
+                }
+            }
+
+            if (settings.AutoExtractZip && string.Equals(Path.GetExtension(file), ".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                string target = Path.Combine(Path.GetDirectoryName(file)!, Path.GetFileNameWithoutExtension(file));
+                try
+                {
+                    await Task.Run(() => ZipFile.ExtractToDirectory(file, target, overwriteFiles: true), ct).ConfigureAwait(false);
+                    notes.Add("ZIP açıldı → " + target);
+                }
+                catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
+                {
+                    notes.Add("ZIP açılamadı: " + ex.Message);
                 }
             }
 
