@@ -7,7 +7,7 @@ namespace Velritix.App.Services
 {
     /// <summary>
     /// Listens for clipboard changes on a window's handle and, while Enabled, raises TextCopied
-    /// with the copied text.
+    /// with the text that another program copied.
     /// </summary>
     public sealed class ClipboardWatcher : IDisposable
     {
@@ -23,6 +23,12 @@ namespace Velritix.App.Services
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool RemoveClipboardFormatListener(IntPtr hwnd);
 
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetClipboardOwner();
+
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
+
         public void Attach(Window window)
         {
             if (_source != null) return;
@@ -36,6 +42,9 @@ namespace Velritix.App.Services
         {
             if (msg == WM_CLIPBOARDUPDATE && Enabled)
             {
+                // A copy made by this program (Copy URL, Copy SHA) is not a new link.
+                GetWindowThreadProcessId(GetClipboardOwner(), out uint ownerPid);
+                if (ownerPid == (uint)Environment.ProcessId) return IntPtr.Zero;
                 try
                 {
                     if (Clipboard.ContainsText())
