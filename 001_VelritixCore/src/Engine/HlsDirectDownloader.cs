@@ -110,12 +110,7 @@ namespace Velritix.Core.Engine
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(item.FinalFilePath))
-            {
-                item.FinalFilePath = HttpSegmentedDownloader.UniquePath(item.SaveDirectory, item.FileName);
-                item.FileName = Path.GetFileName(item.FinalFilePath);
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(item.FinalFilePath)!);
+            HttpSegmentedDownloader.EnsureFinalPath(item);
             await RemuxAsync(ffmpeg, joined, item.FinalFilePath, ct).ConfigureAwait(false);
             File.Delete(item.PartFilePath);
 

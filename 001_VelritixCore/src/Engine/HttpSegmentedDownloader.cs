@@ -78,12 +78,7 @@ namespace Velritix.Core.Engine
             var probe = await ProbeAsync(item.Url, item.Cookies, item.Referer, item.UserAgent, ct).ConfigureAwait(false);
             if (!probe.Ok) throw new InvalidOperationException(probe.Error);
 
-            if (string.IsNullOrWhiteSpace(item.FinalFilePath))
-            {
-                item.FinalFilePath = UniquePath(item.SaveDirectory, item.FileName);
-                item.FileName = Path.GetFileName(item.FinalFilePath);
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(item.FinalFilePath)!);
+            EnsureFinalPath(item);
 
             bool segmented = probe.SupportsRange && probe.ContentLength > 0;
             int segmentCount;
@@ -235,22 +230,29 @@ namespace Velritix.Core.Engine
         }
 
         /// <summary>
-        /// dir/fileName, or "name (1).ext", "name (2).ext"... when that file or its .kdmpart
-        /// already exists. The empty .kdmpart it creates claims the name, so downloads that start
-        /// at the same moment never share one.
+        /// Unless the item has a final path already, gives it SaveDirectory/FileName, or
+        /// "name (1).ext", "name (2).ext"... when that file or its .kdmpart already exists. The
+        /// empty .kdmpart it creates claims the name, so downloads that start at the same moment
+        /// never share one. The folder is created either way.
         /// </summary>
-        internal static string UniquePath(string dir, string fileName)
+        internal static void EnsureFinalPath(DownloadItem item)
         {
+            if (!string.IsNullOrWhiteSpace(item.FinalFilePath))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(item.FinalFilePath)!);
+                return;
+            }
+            string dir = item.SaveDirectory;
+            string stem = Path.GetFileNameWithoutExtension(item.FileName);
+            string ext = Path.GetExtension(item.FileName);
             Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, fileName);
-            string stem = Path.GetFileNameWithoutExtension(fileName);
-            string ext = Path.GetExtension(fileName);
             lock (NameLock)
             {
-                for (int i = 1; File.Exists(path) || File.Exists(path + ".kdmpart"); i++) path = Path.Combine(dir, $"{stem} ({i}){ext}");
-                File.Create(path + ".kdmpart").Dispose();
+                item.FinalFilePath = Path.Combine(dir, item.FileName);
+                for (int i = 1; File.Exists(item.FinalFilePath) || File.Exists(item.PartFilePath); i++) item.FinalFilePath = Path.Combine(dir, $"{stem} ({i}){ext}");
+                File.Create(item.PartFilePath).Dispose();
             }
-            return path;
+            item.FileName = Path.GetFileName(item.FinalFilePath);
         }
 
         private static readonly object NameLock = new();
