@@ -60,6 +60,19 @@ public class DownloadJobTests
         var segmentStarts = paused.Segments.Select(s => s.StartByte).ToHashSet();
 
         scope.Manager.StartOrResume(added.Id);
+        // Resumed before the cancelled task has ended: the new run keeps its slot and can be paused.
+        scope.WaitFor(added.Id, x => x.DownloadedBytes > 600_000);
+        scope.Manager.Pause(added.Id);
+        scope.Manager.StartOrResume(added.Id);
+        scope.WaitFor(added.Id, x => x.DownloadedBytes > 900_000 && x.Status == DownloadStatus.Downloading);
+        scope.Manager.Pause(added.Id);
+        Thread.Sleep(300);
+        var bytes = paused.DownloadedBytes;
+        Thread.Sleep(500);
+        Assert.Equal(DownloadStatus.Paused, paused.Status);
+        Assert.Equal(bytes, paused.DownloadedBytes);
+
+        scope.Manager.StartOrResume(added.Id);
         var item = scope.WaitDone(added);
 
         Assert.Equal(DownloadStatus.Completed, item.Status);

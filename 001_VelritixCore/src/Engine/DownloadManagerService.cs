@@ -358,13 +358,18 @@ namespace Velritix.Core.Engine
                 item.StatusDetail = string.IsNullOrWhiteSpace(item.PostProcessNote) ? "Tamamlandı" : item.PostProcessNote;
                 item.ErrorMessage = string.Empty;
             }
+            catch (Exception) when (_activeCts.TryGetValue(item.Id, out var current) && current != cts)
+            {
+                // Pause cancelled this task and a resume has already started a new one for the
+                // item, so the item's state belongs to the new task.
+            }
             catch (OperationCanceledException)
             {
                 item.SpeedBytesPerSec = 0;
                 item.EtaSeconds = -1;
                 // Cancellation becomes Paused unless something has already marked the item
-                // Cancelled.
-                if (item.Status != DownloadStatus.Cancelled)
+                // Cancelled, or a resume has queued it again since Pause.
+                if (item.Status != DownloadStatus.Cancelled && item.Status != DownloadStatus.Queued)
                 {
                     item.Status = DownloadStatus.Paused;
                     item.StatusDetail = "Duraklatıldı";
@@ -380,10 +385,11 @@ namespace Velritix.Core.Engine
             }
             finally
             {
-                // Removal is skipped when Pause already took the token source out and disposed it.
-                if (_activeCts.TryRemove(item.Id, out var toDispose))
+                // Removal is skipped when Pause already took the token source out and disposed it,
+                // and a token source that a resume added for a new task is left to that task.
+                if (_activeCts.TryRemove(new KeyValuePair<string, CancellationTokenSource>(item.Id, cts)))
                 {
-                    toDispose.Dispose();
+                    cts.Dispose();
                 }
                 Persist();
                 ItemUpdated?.Invoke(item);
