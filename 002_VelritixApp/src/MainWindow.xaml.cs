@@ -307,8 +307,11 @@ namespace Velritix.App
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Any item not yet in _rowMap is one added since the last rebuild, so a full
-                // rebuild is run instead of a row refresh.
-                if (_rowMap.TryGetValue(item.Id, out var vm))
+                // rebuild is run instead of a row refresh. So is a shown row that no longer
+                // matches the filter, or a completed one that the filter now takes in, as when a
+                // finished item leaves the active view and joins the done view.
+                if (_rowMap.TryGetValue(item.Id, out var vm)
+                    && (_visibleRows.Contains(vm) ? MatchesFilter(item, _activeFilter) : item.Status != DownloadStatus.Completed || !MatchesFilter(item, _activeFilter)))
                 {
                     vm.Refresh();
                 }

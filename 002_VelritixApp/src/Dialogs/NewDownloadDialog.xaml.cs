@@ -143,8 +143,10 @@ public partial class NewDownloadDialog : Window
                     {
                         FileNameBox.Text = UrlInspector.SanitizeFileName(probe.Title, "dosya");
                     }
-                    // Duration uses mm:ss, so hours are dropped; 3725 seconds shows as "02:05".
-                    string durationStr = probe.DurationSeconds > 0 ? $" · Süre: {TimeSpan.FromSeconds(probe.DurationSeconds):mm\\:ss}" : "";
+                    // Duration uses mm:ss, with the full hours in front from one hour on; 3725 seconds
+                    // shows as "1:02:05".
+                    var duration = TimeSpan.FromSeconds(probe.DurationSeconds);
+                    string durationStr = probe.DurationSeconds > 0 ? $" · Süre: {(duration.TotalHours >= 1 ? (int)duration.TotalHours + ":" : "")}{duration:mm\\:ss}" : "";
                     ProbeInfoText.Text = "✓ " + probe.Title + durationStr;
                 }
                 else

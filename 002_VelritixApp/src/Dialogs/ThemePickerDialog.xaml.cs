@@ -375,5 +375,13 @@ namespace Velritix.App.Dialogs
             _onLivePreview?.Invoke(restored, _originalAccent);
             DialogResult = false;
         }
+
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            // Closing the window without Save or Cancel rolls the live preview back as Cancel
+            // does.
+            if (DialogResult == null) Cancel_Click(this, new RoutedEventArgs());
+            base.OnClosing(e);
+        }
     }
 }
