@@ -62,8 +62,11 @@ public class DownloadJobTests
         scope.Manager.StartOrResume(added.Id);
         // Resumed before the cancelled task has ended: the new run keeps its slot and can be paused.
         scope.WaitFor(added.Id, x => x.DownloadedBytes > 600_000);
-        scope.Manager.Pause(added.Id);
-        scope.Manager.StartOrResume(added.Id);
+        for (int i = 0; i < 3; i++)
+        {
+            scope.Manager.Pause(added.Id);
+            scope.Manager.StartOrResume(added.Id);
+        }
         scope.WaitFor(added.Id, x => x.DownloadedBytes > 900_000 && x.Status == DownloadStatus.Downloading);
         scope.Manager.Pause(added.Id);
         Thread.Sleep(300);
